@@ -8,9 +8,9 @@ using Microsoft.Win32;
 
 namespace RalneRio {
     static class Installer {
-        public static readonly string Dir =
+        public static readonly string Dir = Path.GetFullPath(
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
-                "RalneRio");
+                "RalneRio"));
         public static readonly string ExePath = Path.Combine(Dir, "RalneRio.exe");
         public static readonly string SvcPath = Path.Combine(Dir, "mpcsvc.exe");
         public static readonly string DataDir =

@@ -145,7 +145,7 @@ namespace RalneRio {
             // The service binary is extracted to a side file first and then swapped in, so the
             // rename-then-copy path is used for it too. The service is stopped just above so its
             // file is released before the swap.
-            ReplaceExe(SvcPathTemp(), SvcPath);
+            ReplaceExe(ExtractSvc(), SvcPath);
             Extract("wintun.dll", Path.Combine(Dir, "wintun.dll"));
             Extract("WebView2Loader.dll", Path.Combine(Dir, "WebView2Loader.dll"));
 
@@ -185,7 +185,7 @@ namespace RalneRio {
             Log("установлено");
         }
 
-        static string SvcPathTemp() {
+        static string ExtractSvc() {
             string p = Path.Combine(Dir, "mpcsvc.new");
             Extract("mpcsvc.exe", p);
             return p;
